@@ -1,0 +1,17 @@
+using System.ServiceProcess;
+using System.Net.Http;
+
+namespace WindowsService
+{
+    static class Program
+    {
+        static void Main()
+        {
+            // Hands the service to the service control manager and blocks until it stops.
+            ServiceBase.Run(new ServiceBase[]
+            {
+                new Service1()
+            });
+        }
+    }
+}
