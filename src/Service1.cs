@@ -23,8 +23,9 @@ namespace WindowsService
         protected override void OnStart(string[] args)
         {
             Log("iniciando servico");
-            // The loop runs on a separate task so OnStart returns at once.
-            Task.Run(() => { return IniciarProcessamento(); });
+            // The loop runs on a separate task so OnStart returns at once; a fault that ends it is logged.
+            Task.Run(() => { return IniciarProcessamento(); })
+                .ContinueWith(t => Log("Erro: " + t.Exception.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         protected override void OnStop()
